@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using WelmeTixInterfaces;
-using WelmeTixInterfaces.Forms2026;
+using FireFormInterfaces;
+using FireFormInterfaces.Forms2026;
 using System.Data.SqlClient;
 using System.Data;
 
