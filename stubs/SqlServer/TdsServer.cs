@@ -11,6 +11,7 @@ namespace SqlServerStub
     public class TdsServer : IDisposable
     {
         const int PacketSize = 4096;
+        const string ServerName = "SQL Server stand-in";
         static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
 
         readonly Database _database = new Database();
@@ -141,12 +142,11 @@ namespace SqlServerStub
             w.Write((byte)4);
             WriteBVarChar(w, size);
             WriteBVarChar(w, size);
-            var name = "SQL Server stand-in";
             w.Write((byte)0xAD);
-            w.Write((ushort)(10 + 2 * name.Length));
+            w.Write((ushort)(10 + 2 * ServerName.Length));
             w.Write((byte)1);
             w.Write(new byte[] { 0x74, 0x00, 0x00, 0x04 });
-            WriteBVarChar(w, name);
+            WriteBVarChar(w, ServerName);
             w.Write(new byte[] { 16, 0, 0, 0 });
             WriteDone(w, 0xFD, 0, 0);
         }
@@ -172,15 +172,14 @@ namespace SqlServerStub
             {
                 w.BaseStream.SetLength(0);
                 var number = ex is SqlServerError error ? error.Number : 50000;
-                var server = "SQL Server stand-in";
                 w.Write((byte)0xAA);
-                w.Write((ushort)(4 + 1 + 1 + 2 + 2 * ex.Message.Length + 1 + 2 * server.Length + 1 + 4));
+                w.Write((ushort)(4 + 1 + 1 + 2 + 2 * ex.Message.Length + 1 + 2 * ServerName.Length + 1 + 4));
                 w.Write(number);
                 w.Write((byte)1);
                 w.Write((byte)16);
                 w.Write((ushort)ex.Message.Length);
                 w.Write(Encoding.Unicode.GetBytes(ex.Message));
-                WriteBVarChar(w, server);
+                WriteBVarChar(w, ServerName);
                 WriteBVarChar(w, "");
                 w.Write(1);
                 WriteDone(w, 0xFE, 0x02, 0);
