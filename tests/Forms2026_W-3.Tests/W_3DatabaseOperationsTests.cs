@@ -12,7 +12,7 @@ using Xunit;
 namespace Forms2026_W_3.Tests {
     // W_3_DatabaseOperations as a host joins it, against the SQL Server stand-in started with the shipped schema.
     public class W_3DatabaseOperationsTests : IDisposable {
-        class DatabaseConnection : IDatabaseConnection {
+        internal class DatabaseConnection : IDatabaseConnection {
             public SqlConnection Connection { get; init; }
             public SqlTransaction Transaction => null;
         }
