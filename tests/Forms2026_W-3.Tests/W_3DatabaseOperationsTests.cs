@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -79,6 +80,26 @@ namespace Forms2026_W_3.Tests {
         }
 
         [Fact]
+        public void Amounts_go_to_the_server_alike_where_the_decimal_separator_is_a_comma() {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try {
+                var operations = Operations();
+                Assert.True(operations.Insert(new List<object> { Sample(1) }).Success);
+                var changed = Sample(1);
+                changed.Wages_tips_other_ = 99.99m;
+                Assert.True(operations.Update(new List<object> { changed }).Success);
+
+                var loaded = Fresh(1);
+                operations.Select(loaded);
+                Assert.Equal(99.99m, ((W_3)loaded[0]).Wages_tips_other_);
+                Assert.Equal(-0.05m, ((W_3)loaded[0]).Federal_tax_withheld_);
+            } finally {
+                CultureInfo.CurrentCulture = culture;
+            }
+        }
+
+        [Fact]
         public void Update_changes_records_and_delete_removes_them() {
             var operations = Operations();
             operations.Insert(new List<object> { Sample(1), Sample(2) });
@@ -139,6 +160,12 @@ namespace Forms2026_W_3.Tests {
             Assert.False(result.Success);
             Assert.Contains("PRIMARY KEY", Assert.IsType<SqlException>(result.Exception).Message);
             Assert.StartsWith("INSERT INTO [Forms2026].[W-3] ([Id], ", result.Sql);
+
+            // In chunks, the first chunk that fails is the one reported.
+            operations.Insert(new List<object> { Sample(1100) });
+            result = operations.Insert(Fresh(Enumerable.Range(1, 1200).Select(id => (long)id).ToArray()));
+            Assert.False(result.Success);
+            Assert.EndsWith("The duplicate key value is (1).", result.Exception.Message);
         }
 
         [Fact]

@@ -5,6 +5,7 @@ using FireFormInterfaces;
 using FireFormInterfaces.Forms2026;
 using System.Data.SqlClient;
 using System.Data;
+using System.Globalization;
 
 namespace RalriTo.Forms2026
 {
@@ -49,7 +50,7 @@ namespace RalriTo.Forms2026
             else
             {
                 var connectionString = _connection.ConnectionString;
-                var operationResults = new System.Collections.Concurrent.ConcurrentBag<DatabaseOperationResult>();
+                var operationResults = new System.Collections.Concurrent.BlockingCollection<DatabaseOperationResult>();
                 
 
                 var chunks = SplitItemsByFormtype.ChunkBy(dataItems, 500);
@@ -469,7 +470,7 @@ namespace RalriTo.Forms2026
                 {
                     if (dataItem.Wages_tips_other_.HasValue)
                     {
-                    newRow["Wages_tips_other_"] = dataItem.Wages_tips_other_;
+                    newRow["Wages_tips_other_"] = dataItem.Wages_tips_other_.Value.ToString(CultureInfo.InvariantCulture);
                     }
                     else
                     {
@@ -481,7 +482,7 @@ namespace RalriTo.Forms2026
                 {
                     if (dataItem.Federal_tax_withheld_.HasValue)
                     {
-                    newRow["Federal_tax_withheld_"] = dataItem.Federal_tax_withheld_;
+                    newRow["Federal_tax_withheld_"] = dataItem.Federal_tax_withheld_.Value.ToString(CultureInfo.InvariantCulture);
                     }
                     else
                     {
@@ -493,7 +494,7 @@ namespace RalriTo.Forms2026
                 {
                     if (dataItem.Social_security_wages_.HasValue)
                     {
-                    newRow["Social_security_wages_"] = dataItem.Social_security_wages_;
+                    newRow["Social_security_wages_"] = dataItem.Social_security_wages_.Value.ToString(CultureInfo.InvariantCulture);
                     }
                     else
                     {
@@ -505,7 +506,7 @@ namespace RalriTo.Forms2026
                 {
                     if (dataItem.Social_security_withheld_.HasValue)
                     {
-                    newRow["Social_security_withheld_"] = dataItem.Social_security_withheld_;
+                    newRow["Social_security_withheld_"] = dataItem.Social_security_withheld_.Value.ToString(CultureInfo.InvariantCulture);
                     }
                     else
                     {
@@ -517,7 +518,7 @@ namespace RalriTo.Forms2026
                 {
                     if (dataItem.Medicare_wages_tips_.HasValue)
                     {
-                    newRow["Medicare_wages_tips_"] = dataItem.Medicare_wages_tips_;
+                    newRow["Medicare_wages_tips_"] = dataItem.Medicare_wages_tips_.Value.ToString(CultureInfo.InvariantCulture);
                     }
                     else
                     {
@@ -529,7 +530,7 @@ namespace RalriTo.Forms2026
                 {
                     if (dataItem.Medicare_tax_withheld_.HasValue)
                     {
-                    newRow["Medicare_tax_withheld_"] = dataItem.Medicare_tax_withheld_;
+                    newRow["Medicare_tax_withheld_"] = dataItem.Medicare_tax_withheld_.Value.ToString(CultureInfo.InvariantCulture);
                     }
                     else
                     {
@@ -541,7 +542,7 @@ namespace RalriTo.Forms2026
                 {
                     if (dataItem.Social_security_tips_.HasValue)
                     {
-                    newRow["Social_security_tips_"] = dataItem.Social_security_tips_;
+                    newRow["Social_security_tips_"] = dataItem.Social_security_tips_.Value.ToString(CultureInfo.InvariantCulture);
                     }
                     else
                     {
@@ -553,7 +554,7 @@ namespace RalriTo.Forms2026
                 {
                     if (dataItem.Allocated_tips_.HasValue)
                     {
-                    newRow["Allocated_tips_"] = dataItem.Allocated_tips_;
+                    newRow["Allocated_tips_"] = dataItem.Allocated_tips_.Value.ToString(CultureInfo.InvariantCulture);
                     }
                     else
                     {
@@ -565,7 +566,7 @@ namespace RalriTo.Forms2026
                 {
                     if (dataItem.Dependent_care_benefits_.HasValue)
                     {
-                    newRow["Dependent_care_benefits_"] = dataItem.Dependent_care_benefits_;
+                    newRow["Dependent_care_benefits_"] = dataItem.Dependent_care_benefits_.Value.ToString(CultureInfo.InvariantCulture);
                     }
                     else
                     {
@@ -577,7 +578,7 @@ namespace RalriTo.Forms2026
                 {
                     if (dataItem.Nonqualified_457_.HasValue)
                     {
-                    newRow["Nonqualified_457_"] = dataItem.Nonqualified_457_;
+                    newRow["Nonqualified_457_"] = dataItem.Nonqualified_457_.Value.ToString(CultureInfo.InvariantCulture);
                     }
                     else
                     {
@@ -589,7 +590,7 @@ namespace RalriTo.Forms2026
                 {
                     if (dataItem.Deferred_compensation_.HasValue)
                     {
-                    newRow["Deferred_compensation_"] = dataItem.Deferred_compensation_;
+                    newRow["Deferred_compensation_"] = dataItem.Deferred_compensation_.Value.ToString(CultureInfo.InvariantCulture);
                     }
                     else
                     {
@@ -621,7 +622,7 @@ namespace RalriTo.Forms2026
                 {
                     if (dataItem.Income_tax_withheld_.HasValue)
                     {
-                    newRow["Income_tax_withheld_"] = dataItem.Income_tax_withheld_;
+                    newRow["Income_tax_withheld_"] = dataItem.Income_tax_withheld_.Value.ToString(CultureInfo.InvariantCulture);
                     }
                     else
                     {
@@ -633,7 +634,7 @@ namespace RalriTo.Forms2026
                 {
                     if (dataItem.State_wages_tips_.HasValue)
                     {
-                    newRow["State_wages_tips_"] = dataItem.State_wages_tips_;
+                    newRow["State_wages_tips_"] = dataItem.State_wages_tips_.Value.ToString(CultureInfo.InvariantCulture);
                     }
                     else
                     {
@@ -645,7 +646,7 @@ namespace RalriTo.Forms2026
                 {
                     if (dataItem.State_income_tax_.HasValue)
                     {
-                    newRow["State_income_tax_"] = dataItem.State_income_tax_;
+                    newRow["State_income_tax_"] = dataItem.State_income_tax_.Value.ToString(CultureInfo.InvariantCulture);
                     }
                     else
                     {
@@ -657,7 +658,7 @@ namespace RalriTo.Forms2026
                 {
                     if (dataItem.Local_wages_tips_.HasValue)
                     {
-                    newRow["Local_wages_tips_"] = dataItem.Local_wages_tips_;
+                    newRow["Local_wages_tips_"] = dataItem.Local_wages_tips_.Value.ToString(CultureInfo.InvariantCulture);
                     }
                     else
                     {
@@ -669,7 +670,7 @@ namespace RalriTo.Forms2026
                 {
                     if (dataItem.Local_income_tips_.HasValue)
                     {
-                    newRow["Local_income_tips_"] = dataItem.Local_income_tips_;
+                    newRow["Local_income_tips_"] = dataItem.Local_income_tips_.Value.ToString(CultureInfo.InvariantCulture);
                     }
                     else
                     {
