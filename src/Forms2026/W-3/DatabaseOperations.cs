@@ -49,18 +49,12 @@ namespace RalriTo.Forms2026
             }
             else
             {
-                var connectionString = _connection.ConnectionString;
                 var operationResults = new System.Collections.Concurrent.BlockingCollection<DatabaseOperationResult>();
-                
 
                 var chunks = SplitItemsByFormtype.ChunkBy(dataItems, 500);
-                
                 foreach(var chunk in chunks )
                 {
-                    
-                        var lResult = ExecuteSql(ChangeListType(chunk), sql, _connection, _transaction);
-                        operationResults.Add(lResult);
-                    
+                    operationResults.Add(ExecuteSql(ChangeListType(chunk), sql, _connection, _transaction));
                 }
 
                 //return the first failure since it's more important to know exactly where it happened
@@ -95,14 +89,12 @@ namespace RalriTo.Forms2026
         private List<IW_3> ChangeListType(List<object> objects)
         {
             var type = typeof(IW_3);
-            var newList = objects.Where(q=>type.IsAssignableFrom(q.GetType())).Select(q => (IW_3)q).ToList();
-            return newList;
+            return objects.Where(q=>type.IsAssignableFrom(q.GetType())).Select(q => (IW_3)q).ToList();
         }
         public List<object> ExtractOperableItems(List<object> objects)
         {
             var type = typeof(IW_3);
-            var newList = objects.Where(q=>type.IsAssignableFrom(q.GetType())).ToList();
-            return newList;
+            return objects.Where(q=>type.IsAssignableFrom(q.GetType())).ToList();
         }
         private void CheckConnection()
         {
@@ -1200,8 +1192,7 @@ namespace RalriTo.Forms2026
             }
             sql = sql.Substring(0, sql.Length - 2);
             suffix = suffix.Substring(0, suffix.Length - 2);
-            var finalSql = $"{sql}{suffix} FROM @rows";
-            return finalSql;
+            return $"{sql}{suffix} FROM @rows";
         }
         private string GetUpdateSql()
         {
@@ -1424,8 +1415,7 @@ namespace RalriTo.Forms2026
                 sql += "a.[Select_Payer_] = b.[Select_Payer_], ";
             }
             sql = sql.Substring(0, sql.Length - 2);
-            var finalSql = sql + suffix + idSql;
-            return finalSql;
+            return sql + suffix + idSql;
         }
         private string GetSelectSql()
         {
@@ -1648,16 +1638,14 @@ namespace RalriTo.Forms2026
                 sql += "a.[Select_Payer_], ";
             }
             sql = sql.Substring(0, sql.Length - 2);
-            var finalSql = sql + suffix + idSql;
-            return finalSql;
+            return sql + suffix + idSql;
         }
         private string GetDeleteSql()
         {
             var sql = "DELETE a ";
             var suffix = "FROM [Forms2026].[W-3] a INNER JOIN @rows b ";
             var idSql = "ON a.[Id] = b.Id";
-            var finalSql = sql + suffix + idSql;
-            return finalSql;
+            return sql + suffix + idSql;
         }
         private delegate void SetSqlParameters(SqlParameterCollection parameters, IW_3 data);
         private static List<string> _tableColumnNames = new List<string>();
