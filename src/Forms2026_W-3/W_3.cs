@@ -149,7 +149,7 @@ namespace RalriTo.Forms2026 {
                     }
                     formHashSet.Add(validator.Message);
                 }
-                var field = string.Join("|", msgs);
+                var fieldMessage = string.Join("|", msgs);
 
                 if (_payerFields.Contains(errorField.field)) {
                     isPayerValid = false;
@@ -157,7 +157,7 @@ namespace RalriTo.Forms2026 {
                 if (_recipientFields.Contains(errorField.field)) {
                     isRecipientValid = false;
                 }
-                jsonObjects.Add($"\"{errorField.field}\":\"{field}\"");
+                jsonObjects.Add($"\"{errorField.field}\":\"{fieldMessage}\"");
             }
 
             if (!isPayerValid) {
