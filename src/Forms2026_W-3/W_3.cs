@@ -161,16 +161,16 @@ namespace RalriTo.Forms2026 {
             }
 
             if (!isPayerValid) {
-                jsonObjects.Add($"\"{"isPayerValid"}\":\"{"false"}\"");
+                jsonObjects.Add("\"isPayerValid\":\"false\"");
             }
 
             if (!isRecipientValid) {
-                jsonObjects.Add($"\"{"isRecipientValid"}\":\"{"false"}\"");
+                jsonObjects.Add("\"isRecipientValid\":\"false\"");
             }
 
             string message = string.Join("|", formHashSet);
             if (message.Length > 0) {
-                jsonObjects.Add($"\"{"form"}\":\"{message}\"");
+                jsonObjects.Add($"\"form\":\"{message}\"");
             }
 
             string json = "{ " + string.Join(", ", jsonObjects) + " }";
